@@ -1,0 +1,457 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Web.Script.Serialization;
+using System.Xml.Serialization;
+
+namespace SOLRIRO
+{
+    public class HttpRequestHelper
+    {
+        string _errormsg;     
+        public string uri { get; set; }
+        public string method { get; set; }
+        public string requestdata { get; set; }
+        /// <summary>
+        /// 0 means requestdata is the body itself, 1 means it is a path to a text file, and 2 means
+        /// it is a path to a file sent as raw bytes.
+        /// </summary>
+        public int RequestDataMode { get; set; }
+        public string result { get; set; }
+        public string destfpath { get; set; }
+
+        //errors
+        public string errormsg { get { return _errormsg; } set { _errormsg = value; result = "Error:" + value; HasError = true; } }
+
+        public bool HasError { get; set; }
+
+        //content type
+        public string ContentType { get; set; }
+        public string AcceptType { get; set; }
+        //headers
+        public int HttpStatus { get; set; }
+        public string Header_Location { get; private set; }
+
+        public List<KeyValuePair<string, string>> Headers { get; set; }
+
+        public Dictionary<string, String> ResponseHeaders { get; set; }
+
+        public string UserName { get; set; }
+        public string Password { get; set; }
+
+        public string Auth { get; set; }
+
+        public int Timeout { get; set; } = 0;
+
+        public Encoding encode = null;
+        public bool UseRestSharp { get; set; } = false;
+
+        public HttpRequestHelper(string uri)
+        {
+            RequestDataMode = 0;
+            this.uri = uri;
+            method = "GET";
+            ContentType = "text/plain";
+            AcceptType = "text/plain";
+
+            // TLS 1.2 is added to the process-wide protocol set without removing the protocols
+            // already enabled.
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+        }
+
+        /// <summary>
+        /// Only "utf-8" and "utf8" (any case) are recognised. Other values leave the current
+        /// encoding unchanged.
+        /// </summary>
+        public Encoding SetEncoding(string encodingstr)
+        {
+            if(!string.IsNullOrEmpty(encodingstr))
+            {
+                if(encodingstr.Equals("utf-8", StringComparison.InvariantCultureIgnoreCase) || encodingstr.Equals("utf8", StringComparison.InvariantCultureIgnoreCase))
+                    encode = Encoding.UTF8;
+            }
+            return encode;
+        }
+
+        public void AddHeader(string key, string value)
+        {
+            if(!string.IsNullOrEmpty(key))
+            {
+                if (Headers == null)
+                    Headers = new List<KeyValuePair<string, string>>();
+                Headers.Add(new KeyValuePair<string, string>(key, value));
+            }
+        }
+        /// <summary>
+        /// Registers a header name to be captured from the response. Its value is filled in after
+        /// Do. Adding the same key twice throws.
+        /// </summary>
+        public void AddResponseHeader(string key)
+        {
+            if(!string.IsNullOrEmpty(key))
+            {
+                if(ResponseHeaders == null)
+                    ResponseHeaders = new Dictionary<string, string>();
+                ResponseHeaders.Add(key, null);
+            }
+        }
+       
+  
+        //parse uri (may contains username:password@)
+        private static bool ParseHttpUri(string uri, out string link, out string username, out string password)
+        {
+            link = null;
+            username = null;
+            password = null;
+            if(!string.IsNullOrEmpty(uri))
+            {
+                int n = uri.LastIndexOf('@');
+                // n > 0 rather than >= 0: an '@' at position 0 leaves no credentials to take.
+                if (n > 0)
+                {
+                    string pre = "";
+                    string sh = uri.Substring(0, n);
+                    int nn = uri.IndexOf("://"); // https:// or http://
+                    if (nn >= 0)
+                    {
+                        pre = sh.Substring(0, nn + 3);
+                        sh = sh.Substring(nn + 3);
+                    }
+                    link = pre + uri.Substring(n + 1);
+                    if (!string.IsNullOrEmpty(sh))
+                    {
+                        string[] a = sh.Split(':');
+                        if (a.Length > 0) username = a[0];
+                        if (a.Length > 1) password = a[1];
+                    }
+                }
+                else
+                {
+                    link = uri;
+                }
+                return true;
+            }
+            return false;
+        }
+
+        public bool IsZippedContentType
+        {
+            get => SF.IsInList(new string[] { "application/zip", "application/gzip" }, ContentType);
+           }
+        //execute request
+        public bool Do()
+        {
+            string link, username, password;
+            result = "";
+            // Fails without doing anything when method or uri is empty.
+            if (!string.IsNullOrEmpty(method) && ParseHttpUri(uri, out link, out username, out password))
+            {
+                try
+                {
+                    bool bAuthenticate = !string.IsNullOrEmpty(username);
+                    if (bAuthenticate)
+                    {
+                        UserName = username;
+                        Password = password;
+                    }
+                    // RestSharp is used only for plain string bodies. Custom encoding, file bodies
+                    // and zipped content need the HttpWebRequest path below.
+                    var useRestSharp = UseRestSharp && encode == null && RequestDataMode == 0 && !IsZippedContentType;
+                    if(useRestSharp)
+                    {
+                        // The RestSharp client gets the original uri, credentials included, while
+                        // HttpWebRequest gets the stripped link.
+                        var client = new RestSharp.RestClient(uri);
+                        
+                        bool bAuth = !string.IsNullOrEmpty(Auth);
+                        if(bAuth)
+                        {
+                            client.AddDefaultHeader("Authorization", Auth);
+                        }
+                        else
+                        {
+                            bool bUnPsw = (!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(Password));
+                            if(bUnPsw)
+                            {
+                                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(UserName, Password);
+                            }
+                        }
+                        // Redirects are not followed, so the caller can read the Location header.
+                        client.FollowRedirects = false;
+                        var request = new RestSharp.RestRequest("", RestRequest.ToRestShartMethodId(method));
+                        bool bT2 = Timeout != 0;
+                        if (bT2)
+                            request.Timeout = Timeout;
+                        bool bAccept = !string.IsNullOrEmpty(AcceptType);
+                        if (bAccept)
+                            request.AddParameter("Accept", AcceptType, RestSharp.ParameterType.HttpHeader);
+                        bool bContent = !string.IsNullOrEmpty(ContentType);
+                        if (bContent)
+                            request.AddParameter("Content-Type", ContentType, RestSharp.ParameterType.HttpHeader);
+
+                        bool bdata = !string.IsNullOrEmpty(requestdata);
+                        if (bdata)
+                            request.AddParameter(ContentType, requestdata, RestSharp.ParameterType.RequestBody);
+
+                        var result2 = client.Execute(request);
+                        HttpStatus = (int) result2.StatusCode;
+
+                        bool bH2 = ResponseHeaders != null;
+                        if(bH2)
+                        {
+                            var hks = new List<string>(ResponseHeaders.Keys);
+                            foreach(var k in hks)
+                            {
+                                // Response header names are matched with case-sensitive Equals
+                                // here, unlike GetResponseHeader on the other path.
+                                string v = result2.Headers.FirstOrDefault(p => p.Name.Equals(k))?.Value?.ToString();
+                                ResponseHeaders[k] = v;
+                           }
+                        }
+
+                        result = (string)result2.Content;
+                        Header_Location = result2.Headers?.FirstOrDefault(p => p.Name.Equals("Location"))?.Value?.ToString();
+
+                        bool bres = !string.IsNullOrEmpty(destfpath);
+                        if (bres)
+                        {
+                            File.WriteAllText(destfpath, result);
+                        }
+                        return true;
+
+                    }
+                    HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(link);
+                    wr.KeepAlive = false;
+                    wr.Method = method.ToUpper();
+                    wr.Accept = AcceptType;
+                    wr.AllowAutoRedirect = false;
+                    
+                    HttpWebResponse res;
+                    String responseTy;
+
+                    bool bT = Timeout != 0;
+                    if (bT)
+                        wr.Timeout = Timeout;
+
+                    bool bh = Headers != null;
+                    if(bh)
+                    {
+                        foreach (var t in Headers)
+                        {
+                            wr.Headers.Add(t.Key, t.Value);
+                        }
+                    }
+                    bool bHAuth = !string.IsNullOrEmpty(Auth);
+                    if (bHAuth)
+                    {
+                        wr.Headers.Add(HttpRequestHeader.Authorization, Auth);
+                    }
+                    else
+                    {
+                        bool bUnPsw = !string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(Password);
+                        if (bUnPsw)
+                        {
+                            wr.Headers.Add(HttpRequestHeader.Authorization, SF.BasicAuthorizationID(UserName , Password));
+                        }
+                    }
+
+                    if (!string.IsNullOrEmpty(requestdata))
+                    {
+                        byte[] bytes = null;
+                        wr.ContentType = ContentType;
+                        if (RequestDataMode == 2)
+                        {
+                            bytes = File.ReadAllBytes(requestdata);
+                            // Clearing requestdata ensures that text-based encoding is not applied
+                            // to the file path after the file bytes have been read.
+                            requestdata = "";
+                        }
+                        else
+                        {
+                            if (RequestDataMode == 1)
+                            {
+                                requestdata = System.IO.File.ReadAllText(requestdata);
+                            }
+                        }
+                        // A custom encoding takes priority over compression. Zipped content is
+                        // compressed from the text only when no encoding was set and the body was
+                        // not read as file bytes.
+                        if(encode != null && bytes == null)
+                        {
+                            bytes = encode.GetBytes(requestdata);
+                        }
+                        else if(IsZippedContentType)
+                        {
+                            Trace.WriteLine(ContentType??"", "EVMENIX-SOLRIRO");
+                            bytes = SF.CompressString(requestdata);
+                        }
+                        if (bytes != null)
+                        {
+                            wr.ContentLength = bytes.Length;
+                            Stream body = wr.GetRequestStream();
+                            body.Write(bytes, 0, bytes.Length);
+                            body.Close();
+                        }
+                        else
+                        {
+                            using (StreamWriter sw = new StreamWriter(wr.GetRequestStream()))
+                            {
+                                sw.Write(requestdata);
+                            }
+                        }
+                    }
+                    else
+                    {
+                        // With no body, ContentLength is set to zero so that methods such as POST
+                        // still send a valid request.
+                        wr.ContentLength = 0;
+                        wr.ContentType = null;
+                    }
+                    res = wr.GetResponse() as HttpWebResponse;
+
+                    HttpStatus = (int)res.StatusCode;
+                    Header_Location = res.GetResponseHeader("Location");
+                    bool bH = ResponseHeaders != null;
+                    if (bH)
+                    {
+                        var hks = new List<string>(ResponseHeaders.Keys);
+                        foreach (var k in hks)
+                        {
+                            string v = res.GetResponseHeader(k);
+                            ResponseHeaders[k] = v;
+                        }
+                    }
+
+                    responseTy = res.ContentType; // ("content-type")
+
+                    // Image responses are stored Base64 encoded in result and written to destfpath
+                    // as raw bytes. Every other type is read as text.
+                    if (responseTy.StartsWith("image", StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        BinaryReader reader2 = new BinaryReader(res.GetResponseStream());
+                        long length = res.ContentLength;
+                        // Relies on ContentLength from the response. A value of -1, meaning
+                        // unknown, cannot be cast to a valid read length.
+                        byte[] b = reader2.ReadBytes((int)length);
+                        reader2.Close();
+                        if(b != null)
+                            result = Convert.ToBase64String(b);
+                        bool bres = !string.IsNullOrEmpty(destfpath);
+                        if(bres)
+                        {
+                            File.WriteAllBytes (destfpath, b);
+                        }
+                    }
+                    else
+                    {
+                        if(encode != null)
+                        {
+                            // When an encoding is set, the response is decoded as Windows-1252 and
+                            // saved as UTF-8, whatever encoding was chosen.
+                            Encoding w1252 = Encoding.GetEncoding(1252);                              
+                            StreamReader reader = new StreamReader(res.GetResponseStream(), w1252);                            
+                            result = reader.ReadToEnd();
+                            reader.Close();
+                            //encode
+                            bool bres = !string.IsNullOrEmpty(destfpath);
+                            if (bres)
+                            {
+                                File.WriteAllText(destfpath, result, Encoding.UTF8);
+                            }
+                        }
+                        else
+                        {
+                            StreamReader reader = new StreamReader(res.GetResponseStream());                       
+                            result = reader.ReadToEnd();
+                            reader.Close();
+                            bool bres = !string.IsNullOrEmpty(destfpath);
+                            if (bres)
+                            {
+                                File.WriteAllText(destfpath, result);
+                            }
+                        }
+                    }
+
+                    res.Close();
+                    return true;
+                                       
+                }
+                catch (WebException ex)
+                {
+                    errormsg = ex.Message.ToString();
+                    // Any WebException, including timeouts and 500 responses, is reported as
+                    // status 404.
+                    HttpStatus = 404;
+                }
+                catch (Exception ex2)
+                {
+                    errormsg = ex2.Message.ToString();
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Undefined leaves result untouched and still returns true. Otherwise result is replaced
+        /// by a tab-separated form of the JSON, limited to mainentityname when one is given.
+        /// </summary>
+        public bool DeserializeResult(string mainentityname, ResultFormatMode format)
+        {            
+            try
+            {
+                if(format != ResultFormatMode.Undefined)
+                {
+                    Trace.WriteLine(string.Format("Deserialize json {0} in format {1}", mainentityname, format));
+                    object data = DeserializeJson(result);
+                    object mexec = string.IsNullOrEmpty(mainentityname) ? data : SF.FindEntity(data, mainentityname);
+                    result = SF.ToTabbedString(mexec, true, format == ResultFormatMode.Flat);
+                }
+                return true;
+            }
+            catch(Exception e)
+            {
+                Trace.WriteLine("Error DeserializeResult " + e.Message.ToString());
+                errormsg = e.Message.ToString();
+                return false;
+            }
+        }
+        
+
+        public static object DeserializeJson(string json)
+        {
+            Dictionary<string, object> map = null;
+            if (!string.IsNullOrEmpty(json))
+            {
+                // MaxJsonLength is set to the input length so that the serializer's default limit
+                // does not reject large responses.
+                var jss = new JavaScriptSerializer { MaxJsonLength = json.Length };
+                // A top-level array becomes an ArrayList, and anything else is read as an object
+                // map. Empty input gives null.
+                if (json.TrimStart().StartsWith("["))
+                    return jss.Deserialize<System.Collections.ArrayList>(json);
+                else
+                    return jss.Deserialize<Dictionary<string, object>>(json);                
+            }
+            return map;
+        }
+
+        //Xml
+        public static Type DeserializeXML(string xml, Type targettype)
+        {
+            Type result = null;
+            if(!string.IsNullOrEmpty(xml))
+            {
+                XmlSerializer newserializer = new XmlSerializer(targettype);
+                using (StringReader sr = new StringReader(xml))
+                {
+                    result = (Type)newserializer.Deserialize(sr);
+                }
+            }
+            return result;
+        }
+    }
+}
