@@ -174,7 +174,7 @@ namespace SOLRIRO {
         //Json deserialization
         public string DeserializeJson(string json, string mainentity, bool bFlat)
         {
-            return SF.DeserializeJson(json, mainentity, bFlat ? ResultFormatMode.Flat : ResultFormatMode.Recursive);
+            return SF.DeserializeJson(json, mainentity, bFlat ? ResultFormatMode.Flat : ResultFormatMode.Hierarchy);
         }
 
         //AEs

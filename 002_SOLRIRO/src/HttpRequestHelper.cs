@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Xml.Serialization;
+using RestSharp;
 
 namespace SOLRIRO
 {
@@ -396,14 +397,14 @@ namespace SOLRIRO
         }
 
         /// <summary>
-        /// Undefined leaves result untouched and still returns true. Otherwise result is replaced
+        /// Raw leaves result untouched and still returns true. Otherwise result is replaced
         /// by a tab-separated form of the JSON, limited to mainentityname when one is given.
         /// </summary>
         public bool DeserializeResult(string mainentityname, ResultFormatMode format)
         {            
             try
             {
-                if(format != ResultFormatMode.Undefined)
+                if(format != ResultFormatMode.Raw)
                 {
                     Trace.WriteLine(string.Format("Deserialize json {0} in format {1}", mainentityname, format));
                     object data = DeserializeJson(result);

@@ -958,10 +958,10 @@ namespace SOLRIRO
         {
             try
             {
-                if (format != ResultFormatMode.JSON)
+                if (format != ResultFormatMode.Raw)
                 {
                     Trace.WriteLine(string.Format("Deserialize json {0} in format {1}", mainentityname, format));
-                    // Any format other than JSON is parsed and rendered as tabbed text; Flat
+                    // Any format other than Raw is parsed and rendered as tabbed text; Flat
                     // selects the columnar key/value layout.
                     object o = DeserializeJson(json);
                     object e = (!string.IsNullOrEmpty(mainentityname)) ? FindEntity(o, mainentityname) : o;

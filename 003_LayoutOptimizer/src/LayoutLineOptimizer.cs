@@ -9,7 +9,7 @@ namespace LayoutOptimizer
     /// </summary>
     [System.Runtime.InteropServices.Guid("365467F2-4A42-4E44-A9FB-6C174229FFE2")]
     [System.Runtime.InteropServices.ComVisible(true)]
-    public class LayoutLineOptimizer
+    public class LayoutLineOptimizer : ILayoutLineOptimizer
     {
 
         /// <summary>

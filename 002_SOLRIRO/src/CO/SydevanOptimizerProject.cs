@@ -10,7 +10,7 @@ namespace SOLRIRO.CO
     /// elements are read, and everything else fires the Unknown* handlers.
     /// </summary>
     [XmlRoot(ElementName = "SydevanOptimizerProject", Namespace = "")]
-    class SydevanOptimizerProject
+    public class SydevanOptimizerProject
     {
         [XmlAttribute("ID")]
         public string ID { get; set; }

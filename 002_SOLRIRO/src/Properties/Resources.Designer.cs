@@ -48,20 +48,7 @@ namespace SOLRIRO.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to -----BEGIN PUBLIC KEY-----
-        ///MIICIjANBgkqhkiG9w0BAQEFAAOCAg8AMIICCgKCAgEAzAto5Wcn9YU5WBtuBLqQ
-        ///WiaoAjMmvkZ0h07N/cm2aPIY9h1NVUFMl4TK1e5Gg12LMCpaa/Vk0QRpFJuRs0su
-        ///cT5NF0gKu3WOF/YMJnz/gWu8zQmqL/YyXOjKfhQlSqzaMHA+82dYMBRFfqeNFLEx
-        ///tpBmjlk2sdGHyftu7n+XrlGRbOawhIAbk2IEsvb9REk0WJ+8WSLIakEV/RIHCPZP
-        ///+UTc6esk8ViZSLxJrzgRUoquSzi4ULhRHbt8zokw7CpD5TsZOWOkDCYoASKFkwHr
-        ///uVjBPnwuGskLlXO5CZBc3un/v3SsVTijBborZ6M4/DBfodrwQShyUDBuMoc36vZM
-        ///VzrfL24wNKwrGeOvZw0kz0jvG9VABElqqA3PVsuLDOBKDmjVt6wjKW/v6RZOT76O
-        ///6FXWi23+ix1Y1T4Ww+G7qPuIGyZ7uvAYPWmUB0HDrqmhYjngepaM8BCbvSutVLZf
-        ///7p4OEUoXuJ3ymBlOW9CYoUQdvUriShOHXE7UG8tl7I6TeVhjzq9Ldxhldf+sFex4
-        ///FWUl8CtnOFzE2sEuTU6Hc5Wz80spUAkWQrr/eeuGFbbwi9uEO53mm+YUv6H1hP2g
-        ///PM4kGj0+CKT2FXrE5HuvAmVHJXLp0NazyHE9MhP9051pr7OHv0QTgxEMa3ZZOcH2
-        ///sHMdjJkkoDU4gqSm8VE0oLUCAwEAAQ==
-        ///-----END PUBLIC KEY-----.
+        ///   Looks up a localized string similar to &lt;RSAKeyValue&gt;&lt;Modulus&gt;zAto5Wcn9YU5WBtuBLqQWiaoAjMmvkZ0h07N/cm2aPIY9h1NVUFMl4TK1e5Gg12LMCpaa/Vk0QRpFJuRs0sucT5NF0gKu3WOF/YMJnz/gWu8zQmqL/YyXOjKfhQlSqzaMHA+82dYMBRFfqeNFLExtpBmjlk2sdGHyftu7n+XrlGRbOawhIAbk2IEsvb9REk0WJ+8WSLIakEV/RIHCPZP+UTc6esk8ViZSLxJrzgRUoquSzi4ULhRHbt8zokw7CpD5TsZOWOkDCYoASKFkwHruVjBPnwuGskLlXO5CZBc3un/v3SsVTijBborZ6M4/DBfodrwQShyUDBuMoc36vZMVzrfL24wNKwrGeOvZw0kz0jvG9VABElqqA3PVsuLDOBKDmjVt6wjKW/v6RZOT76O6FXWi23+ix1Y1T4Ww+G7qPuIGyZ7uvAYPWmUB0HDrqmhYjngepaM8BCbvSutVLZf7p4OEUoXuJ3ymBlOW9CYoUQdvUriShOHXE7UG8tl7I6TeVhjzq9Ldxhldf+sFex4FWUl8CtnOFzE2sEuTU6Hc5Wz80spUAkWQrr/eeuGFbbwi9uEO53mm+YUv6H1hP2gPM4kGj0+CKT2FXrE5HuvAmVHJXLp0NazyHE9MhP9051pr7OHv0QTgxEMa3ZZOcH2sHMdjJkkoDU4gqSm8VE0oLU=&lt;/Modulus&gt;&lt;Exponent&gt;AQAB&lt;/Exponent&gt;&lt;/RSAKeyValue&gt;.
         /// </summary>
         internal static string SydevanPublicKey {
             get {
