@@ -34,6 +34,8 @@ namespace TCPClientCmd {
                     ++n;
 
                 } while (tcp.SendCmd(cmd, null));
+                // Stops the reader thread, which would otherwise keep the process alive.
+                tcp.Close();
             }
         }
         static bool WaitForReplied(int secs = 5) {

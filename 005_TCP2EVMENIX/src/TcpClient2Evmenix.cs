@@ -116,6 +116,10 @@ namespace TCP2EVMENIX
 
         protected void Read()
         {
+            // Close aborts this thread; Mono's NetworkStream.Read then throws IOException, which
+            // is kept in LastErrorMessage as SendCmd does.
+            try
+            {
             while (client.Connected)
             {
                 NetworkStream stream = client.GetStream();
@@ -133,6 +137,8 @@ namespace TCP2EVMENIX
                     }
                 }
             }
+            }
+            catch (Exception ex) { LastErrorMessage = ex.ToString(); }
         }
 
 
