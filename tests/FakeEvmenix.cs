@@ -42,8 +42,8 @@ namespace Tests
             {
                 while (true)
                 {
-                    TcpClient c = listener.AcceptTcpClient();
-                    new Thread(() => Serve(c)) { IsBackground = true }.Start();
+                    // One connection at a time, so documents keep the order they were sent in.
+                    using (TcpClient c = listener.AcceptTcpClient()) Serve(c);
                 }
             }
             catch (Exception) { }
