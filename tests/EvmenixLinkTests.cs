@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using TCP2EVMENIX;
 using Xunit;
@@ -47,6 +51,36 @@ namespace Tests
                 Assert.Equal("<sydevan>\n  <IPC>\n    <command id=\"7\">MSG(\"a&amp;b\")</command>\n  </IPC>\n</sydevan>", docs[0].Replace("\r\n", "\n"));
                 Assert.Equal("<sydevan>\n  <IPC>\n    <command>HIDE</command>\n  </IPC>\n</sydevan>", docs[1].Replace("\r\n", "\n"));
                 tcp.Close();
+            }
+        }
+
+        [Fact]
+        public void ReaderEndsWhenEvmenixClosesOrResetsTheConnection()
+        {
+            foreach (bool reset in new[] { false, true })
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var tcp = new TcpClient2Evmenix("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+                var got = new ManualResetEvent(false);
+                tcp.OnDataReceived += (s, e) => got.Set();
+                Assert.True(tcp.SendCmd("HIDE"));
+                using (TcpClient peer = listener.AcceptTcpClient())
+                {
+                    peer.GetStream().Read(new byte[4096], 0, 4096);
+                    byte[] reply = Encoding.UTF8.GetBytes("OK HIDE");
+                    peer.GetStream().Write(reply, 0, reply.Length);
+                    Assert.True(got.WaitOne(5000));
+                    if (reset)
+                    {
+                        peer.Client.LingerState = new LingerOption(true, 0);
+                        peer.Client.Close();
+                    }
+                }
+                listener.Stop();
+                var reader = (Thread)typeof(TcpClient2Evmenix).GetField("readthread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tcp);
+                Assert.True(reader.Join(5000), reset ? "reset" : "closed");
+                if (reset) Assert.Contains("IOException", tcp.LastErrorMessage);
             }
         }
 

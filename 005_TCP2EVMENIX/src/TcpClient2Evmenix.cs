@@ -78,7 +78,7 @@ namespace TCP2EVMENIX
                     String __strcmd = __cmd.ToString();
                     NetworkStream stream = client.GetStream();
 
-                    Byte[] data = Encoding.Default.GetBytes(__strcmd);
+                    Byte[] data = Encoding.UTF8.GetBytes(__strcmd);
                     stream.Write(data, 0, data.Length);
                     this.StartReading(stream);
                     return true;
@@ -116,8 +116,9 @@ namespace TCP2EVMENIX
 
         protected void Read()
         {
-            // Close aborts this thread; Mono's NetworkStream.Read then throws IOException, which
-            // is kept in LastErrorMessage as SendCmd does.
+            // Close aborts this thread, and a reset connection fails the read; Mono's
+            // NetworkStream.Read then throws IOException, which is kept in LastErrorMessage as
+            // SendCmd does.
             try
             {
             while (client.Connected)
@@ -135,6 +136,8 @@ namespace TCP2EVMENIX
                         String s = Encoding.UTF8.GetString(buffer, 0, received);
                         OnDataReceived?.Invoke(this, new StringEventArgs(s));
                     }
+                    else
+                        break; // EVMENIX closed the connection.
                 }
             }
             }
