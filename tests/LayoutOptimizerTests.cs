@@ -84,6 +84,18 @@ namespace Tests
         }
 
         [Fact]
+        public void MergedLineIsTakenOutAndNotAnEqualLineOfAnotherCode()
+        {
+            // The second A line merges into the first; the B line at the same place stays and merges with the last.
+            var list = LayLineList.FromXml("<LayLineList>" +
+                Line("", 0, 100, 500, 100, 4, 1, 1, "A") + Line("", 400, 100, 900, 100, 4, 1, 1, "B") +
+                Line("", 400, 100, 900, 100, 4, 1, 1, "A") + Line("", 800, 100, 1200, 100, 4, 1, 1, "B") + "</LayLineList>");
+            list.MergeLines();
+            Assert.Equal(new[] { "LayLine(0,100,400,100,4) A", "LayLine(400,100,1200,100,4) B" },
+                list.LayLines.Select(l => l + " " + l.LineCode).OrderBy(t => t));
+        }
+
+        [Fact]
         public void StripIdCountsPerRunOfOneOrientation()
         {
             var list = LayLineList.FromXml("<LayLineList>" +

@@ -58,14 +58,15 @@ namespace LayoutOptimizer
             for (int i = 0; i < LayLines.Count; i++)
             {
                 LayLine line = LayLines[i];
-                if (!removable.Contains(line))
+                // removable is searched by reference: Equals also matches lines of another code.
+                if (!removable.Exists(r => ReferenceEquals(r, line)))
                 {
                     for (int j = i + 1; j < LayLines.Count; j++)
                     {
                         LayLine other = LayLines[j];
                         // line != other compares references because == is not overloaded; two
                         // separate lines with equal coordinates still merge.
-                        if (!removable.Contains(other) && line != other && line.CanMerge(other))
+                        if (!removable.Exists(r => ReferenceEquals(r, other)) && line != other && line.CanMerge(other))
                         {
                             line.Merge(other);
                             removable.Add(other);
@@ -76,9 +77,9 @@ namespace LayoutOptimizer
             // delete lines marked as removable
             foreach (LayLine line in removable)
             {
-                // Remove uses the overridden Equals, so it deletes the first line with equal
-                // coordinates and thickness, not necessarily the same object.
-                LayLines.Remove(line);
+                // Found by reference, since the overridden Equals also matches an unmerged line
+                // with equal coordinates and thickness.
+                LayLines.RemoveAt(LayLines.FindIndex(l => ReferenceEquals(l, line)));
             }
             // check for redundancy
             for (int i = 0; i < LayLines.Count; i++)

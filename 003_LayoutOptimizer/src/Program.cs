@@ -24,8 +24,9 @@ namespace LayoutOptimizer
             if (fInfo.Exists)
             {
                 LayoutLineOptimizer lo = new LayoutLineOptimizer();
-                // The return value is discarded, so the process exit code never shows failure.
-                lo.OptimizeLines(args[0]);
+                // A failure (0) ends the process with exit code 1.
+                if (lo.OptimizeLines(args[0]) == 0)
+                    Environment.ExitCode = 1;
                 return;
             }
             Console.WriteLine("LayoutOptimizer: {0} : file does not exist", fInfo.FullName);
