@@ -86,7 +86,9 @@ namespace SelcoOSITCP
                 else
                 {
                     listenThread = new Thread(ThreadAction);
-                    listenThread.Start();
+                    // Started once the window's handle exists, so the worker's lines reach the
+                    // text box through Invoke.
+                    Load += (s, e) => listenThread.Start();
                 }
             }
             else
@@ -290,9 +292,9 @@ namespace SelcoOSITCP
 
             while (m_socClient.Connected)
             {
-                // Reads only when at least 5 bytes wait, then takes everything available;
-                // otherwise it polls every 250 ms.
-                if (m_socClient.Available >= 5)
+                // Reads whenever bytes wait, taking everything available; otherwise it polls
+                // every 250 ms.
+                if (m_socClient.Available > 0)
                 {
                     try
                     {
@@ -310,6 +312,9 @@ namespace SelcoOSITCP
                 }
                 else
                 {
+                    // Readable with nothing to read: the OSI software closed the connection.
+                    if (m_socClient.Poll(0, SelectMode.SelectRead) && m_socClient.Available == 0)
+                        break;
                     Thread.Sleep(250);
                 }
             }
