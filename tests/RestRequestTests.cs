@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -69,6 +70,11 @@ namespace Tests
             string dest = Temp(null);
             Assert.True(rq.PostToFile(url + "/pf", dest, "to file"));
             Assert.Equal("to file", Seen(File.ReadAllText(dest))["body"]);
+            var utf8 = new RestRequest();
+            utf8.SetEncoding("utf-8");
+            Assert.True(utf8.PostToFile(url + "/u", dest, "Gr\u00fc\u00dfe"));
+            Assert.Equal("Gr\u00fc\u00dfe", Seen(utf8.Result)["body"]);
+            Assert.Equal("Gr\u00fc\u00dfe", Seen(File.ReadAllText(dest))["body"]);
             Assert.True(rq.GetToFile(url + "/gf", dest));
             Assert.Equal("/gf", Seen(File.ReadAllText(dest))["path"]);
         }
@@ -104,6 +110,12 @@ namespace Tests
             var inUri = new RestRequest();
             Assert.True(inUri.Get(url.Replace("http://", "http://ann:pw@") + "/b"));
             Assert.Equal("Basic YW5uOnB3", Seen(inUri.Result)["authorization"]);
+
+            // An '@' in the query is no credentials.
+            var inQuery = new RestRequest();
+            Assert.True(inQuery.Get(url + "/q?to=ann@localhost"), inQuery.Error);
+            Assert.Equal("/q?to=ann@localhost", Seen(inQuery.Result)["path"]);
+            Assert.Null(Seen(inQuery.Result)["authorization"]);
         }
 
         [Fact]
@@ -129,19 +141,50 @@ namespace Tests
         }
 
         [Fact]
-        public void ErrorStatusGivesFalseTheMessageAnd404()
+        public void ErrorStatusGivesFalseTheMessageAndTheStatus()
         {
             var rq = new RestRequest();
             Assert.False(rq.Get(url + "/status/500"));
             Assert.True(rq.HasError());
             Assert.Contains("500", rq.GetErrorMessage());
-            Assert.Equal(404, rq.HttpStatus);
+            Assert.Equal(500, rq.HttpStatus);
+        }
+
+        [Fact]
+        public void ImageWithoutLengthIsReadToItsEnd()
+        {
+            int port = FakeEvmenix.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            byte[] png = { 137, 80, 78, 71, 1, 2, 3 };
+            new Thread(() =>
+            {
+                var response = listener.GetContext().Response;
+                response.ContentType = "image/png";
+                response.SendChunked = true;
+                response.OutputStream.Write(png, 0, png.Length);
+                response.Close();
+            }) { IsBackground = true }.Start();
+            string dest = Temp(null);
+            var rq = new RestRequest();
+            Assert.True(rq.GetToFile("http://127.0.0.1:" + port + "/i.png", dest), rq.Error);
+            Assert.Equal(Convert.ToBase64String(png), rq.Result);
+            Assert.Equal(png, File.ReadAllBytes(dest));
+            listener.Stop();
+        }
+
+        [Fact]
+        public void DeserializeXmlGivesAnObjectOfTheTargetType()
+        {
+            Assert.Equal("abc", HttpRequestHelper.DeserializeXML("<string>abc</string>", typeof(string)));
         }
 
         [Fact]
         public void MultipartSendsFieldsAndFileAndCapturesResponseHeaders()
         {
             var rq = new RestRequest();
+            rq.AddHeader("X-Test", "mp");
             Assert.True(rq.AddMultiPart("name", "value"));
             Assert.True(rq.AddMultiPart("@", Temp("file body")));
             Assert.False(rq.AddMultiPart("", ""));
@@ -152,6 +195,7 @@ namespace Tests
             Assert.Contains("name=\"name\"\r\n\r\nvalue", (string)seen["body"]);
             Assert.Contains("name=\"file\"", (string)seen["body"]);
             Assert.Contains("file body", (string)seen["body"]);
+            Assert.Equal("mp", ((Dictionary<string, object>)seen["headers"])["X-Test"]);
             Assert.Equal(url + "/created/mp", rq.GetResponseHeader("Location"));
             Assert.Equal("", rq.GetResponseHeader("Other"));
         }
@@ -162,12 +206,14 @@ namespace Tests
             var rq = new RestRequest();
             rq.DoUseRestSharp();
             rq.SetAuthorization("Bearer R");
+            rq.AddHeader("X-Test", "rs");
             rq.AddResponseHeader("Location");
             Assert.True(rq.Post(url + "/rs", "rs body"));
             var seen = Seen(rq.Result);
             Assert.Equal("Bearer R", seen["authorization"]);
             Assert.Equal("rs body", seen["body"]);
             Assert.StartsWith("RestSharp", (string)((Dictionary<string, object>)seen["headers"])["User-Agent"]);
+            Assert.Equal("rs", ((Dictionary<string, object>)seen["headers"])["X-Test"]);
             Assert.Equal(url + "/created/rs", rq.GetHeaderLocation());
             Assert.Equal(url + "/created/rs", rq.GetResponseHeader("Location"));
         }
@@ -220,7 +266,7 @@ namespace Tests
             Assert.Null(lib.Result);
 
             Assert.False(lib.PutFile2Azure(url + "/status/500", file, "client1", "job3", "u", "p"));
-            Assert.StartsWith("(404) ", lib.Errors);
+            Assert.StartsWith("(500) ", lib.Errors);
         }
     }
 }

@@ -91,12 +91,13 @@ namespace SOLRIRO
                 // Only the literal placeholders are replaced; a URL without them is returned with
                 // that part unchanged.
                 retUrl = retUrl.Replace("$(auth)", escaped);
-                retUrl = retUrl.Replace("$(topic)", topic);
+                retUrl = retUrl.Replace("$(topic)", HttpUtility.UrlEncode(topic));
 
                 return (retUrl);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Trace.TraceError("EVMENIX - BuildHelpURL " + e.Message);
             }
             finally
             {
@@ -114,7 +115,7 @@ namespace SOLRIRO
                 Trace.TraceInformation("EVMENIX - DoXHelp " + helpurl);
                 // The URL is passed to the shell, which opens it with the default handler for its
                 // scheme.
-                Process.Start(helpurl);
+                Process.Start(helpurl)?.Dispose();
                 return (true);
             }
             return (false);

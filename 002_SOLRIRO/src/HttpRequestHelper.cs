@@ -110,7 +110,11 @@ namespace SOLRIRO
             password = null;
             if(!string.IsNullOrEmpty(uri))
             {
-                int n = uri.LastIndexOf('@');
+                // Credentials end at the last '@' before the path, query or fragment; an '@' in
+                // those, as in an email parameter, is not one.
+                int authority = uri.IndexOf("://") >= 0 ? uri.IndexOf("://") + 3 : 0;
+                int end = uri.IndexOfAny(new[] { '/', '?', '#' }, authority);
+                int n = (end >= 0 ? uri.Substring(0, end) : uri).LastIndexOf('@');
                 // n > 0 rather than >= 0: an '@' at position 0 leaves no credentials to take.
                 if (n > 0)
                 {
@@ -151,6 +155,7 @@ namespace SOLRIRO
             // Fails without doing anything when method or uri is empty.
             if (!string.IsNullOrEmpty(method) && ParseHttpUri(uri, out link, out username, out password))
             {
+                HttpWebResponse res = null;
                 try
                 {
                     bool bAuthenticate = !string.IsNullOrEmpty(username);
@@ -194,6 +199,12 @@ namespace SOLRIRO
                         if (bContent)
                             request.AddParameter("Content-Type", ContentType, RestSharp.ParameterType.HttpHeader);
 
+                        if (Headers != null)
+                        {
+                            foreach (var t in Headers)
+                                request.AddHeader(t.Key, t.Value);
+                        }
+
                         bool bdata = !string.IsNullOrEmpty(requestdata);
                         if (bdata)
                             request.AddParameter(ContentType, requestdata, RestSharp.ParameterType.RequestBody);
@@ -207,15 +218,15 @@ namespace SOLRIRO
                             var hks = new List<string>(ResponseHeaders.Keys);
                             foreach(var k in hks)
                             {
-                                // Response header names are matched with case-sensitive Equals
-                                // here, unlike GetResponseHeader on the other path.
-                                string v = result2.Headers.FirstOrDefault(p => p.Name.Equals(k))?.Value?.ToString();
+                                // Response header names are matched ignoring case, as
+                                // GetResponseHeader does on the other path.
+                                string v = result2.Headers.FirstOrDefault(p => p.Name.Equals(k, StringComparison.OrdinalIgnoreCase))?.Value?.ToString();
                                 ResponseHeaders[k] = v;
                            }
                         }
 
                         result = (string)result2.Content;
-                        Header_Location = result2.Headers?.FirstOrDefault(p => p.Name.Equals("Location"))?.Value?.ToString();
+                        Header_Location = result2.Headers?.FirstOrDefault(p => p.Name.Equals("Location", StringComparison.OrdinalIgnoreCase))?.Value?.ToString();
 
                         bool bres = !string.IsNullOrEmpty(destfpath);
                         if (bres)
@@ -231,7 +242,6 @@ namespace SOLRIRO
                     wr.Accept = AcceptType;
                     wr.AllowAutoRedirect = false;
                     
-                    HttpWebResponse res;
                     String responseTy;
 
                     bool bT = Timeout != 0;
@@ -335,9 +345,12 @@ namespace SOLRIRO
                     {
                         BinaryReader reader2 = new BinaryReader(res.GetResponseStream());
                         long length = res.ContentLength;
-                        // Relies on ContentLength from the response. A value of -1, meaning
-                        // unknown, cannot be cast to a valid read length.
-                        byte[] b = reader2.ReadBytes((int)length);
+                        // Reads ContentLength bytes; without one (-1, as in a chunked response)
+                        // reads to the end of the stream.
+                        var all = new MemoryStream();
+                        if (length < 0)
+                            reader2.BaseStream.CopyTo(all);
+                        byte[] b = length < 0 ? all.ToArray() : reader2.ReadBytes((int)length);
                         reader2.Close();
                         if(b != null)
                             result = Convert.ToBase64String(b);
@@ -351,10 +364,9 @@ namespace SOLRIRO
                     {
                         if(encode != null)
                         {
-                            // When an encoding is set, the response is decoded as Windows-1252 and
-                            // saved as UTF-8, whatever encoding was chosen.
-                            Encoding w1252 = Encoding.GetEncoding(1252);                              
-                            StreamReader reader = new StreamReader(res.GetResponseStream(), w1252);                            
+                            // When an encoding is set, the response is decoded with it and saved
+                            // as UTF-8.
+                            StreamReader reader = new StreamReader(res.GetResponseStream(), encode);
                             result = reader.ReadToEnd();
                             reader.Close();
                             //encode
@@ -384,13 +396,18 @@ namespace SOLRIRO
                 catch (WebException ex)
                 {
                     errormsg = ex.Message.ToString();
-                    // Any WebException, including timeouts and 500 responses, is reported as
-                    // status 404.
-                    HttpStatus = 404;
+                    // An error response keeps its own status; without one, as on a timeout, the
+                    // status is reported as 404.
+                    HttpStatus = ex.Response is HttpWebResponse er ? (int)er.StatusCode : 404;
+                    ex.Response?.Close();
                 }
                 catch (Exception ex2)
                 {
                     errormsg = ex2.Message.ToString();
+                }
+                finally
+                {
+                    res?.Close();
                 }
             }
             return false;
@@ -441,15 +458,15 @@ namespace SOLRIRO
         }
 
         //Xml
-        public static Type DeserializeXML(string xml, Type targettype)
+        public static object DeserializeXML(string xml, Type targettype)
         {
-            Type result = null;
+            object result = null;
             if(!string.IsNullOrEmpty(xml))
             {
                 XmlSerializer newserializer = new XmlSerializer(targettype);
                 using (StringReader sr = new StringReader(xml))
                 {
-                    result = (Type)newserializer.Deserialize(sr);
+                    result = newserializer.Deserialize(sr);
                 }
             }
             return result;

@@ -377,6 +377,11 @@ namespace SOLRIRO
             }
 
             RestSharp.RestRequest req2 = new RestSharp.RestRequest("", ToRestShartMethodId(hrh.method)) { AlwaysMultipartFormData = true };
+            if (Headers != null)
+            {
+                foreach (var h in Headers)
+                    req2.AddHeader(h.Key, h.Value);
+            }
 
             // File parts are named "file" when there is exactly one and "file1", "file2" and so on
             // when there are several. The count includes nonexistent paths, but numbering advances
@@ -417,10 +422,10 @@ namespace SOLRIRO
 
                     foreach (var key in headers)
                     {
-                        // Header names are matched case-sensitively. A registered header missing
+                        // Header names are matched ignoring case. A registered header missing
                         // from the response is stored as null, and GetResponseHeader then returns
                         // null rather than "".
-                        var retHeader = response2.Headers.FirstOrDefault(p => p.Name.Equals(key))?.Value;
+                        var retHeader = response2.Headers.FirstOrDefault(p => p.Name.Equals(key, StringComparison.OrdinalIgnoreCase))?.Value;
                         string keyVal = retHeader?.ToString();
                         ResponseHeaders[key] = keyVal;
                     }
@@ -429,9 +434,9 @@ namespace SOLRIRO
 
                 hrh.result = c2.ToString();
 
-                if (!string.IsNullOrEmpty(DestionationPath))
+                if (!string.IsNullOrEmpty(hrh.destfpath))
                 {
-                    File.WriteAllText(DestionationPath, hrh.result);
+                    File.WriteAllText(hrh.destfpath, hrh.result);
 
                 }
                 // Returns true for any received response, whatever the HTTP status; callers must

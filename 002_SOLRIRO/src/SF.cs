@@ -1020,7 +1020,11 @@ namespace SOLRIRO
 
                 using (var gZipStream = new GZipStream(memoryStream, CompressionMode.Decompress))
                 {
-                    gZipStream.Read(buffer, 0, buffer.Length);
+                    // A read may return only part of the data, so reading goes on until the
+                    // buffer is full or the stream ends.
+                    int read = 0, n;
+                    while (read < buffer.Length && (n = gZipStream.Read(buffer, read, buffer.Length - read)) > 0)
+                        read += n;
                 }
                 return Encoding.UTF8.GetString(buffer);
             }

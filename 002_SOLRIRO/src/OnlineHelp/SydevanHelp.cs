@@ -20,7 +20,7 @@ namespace OnlineHelp
                 .Replace("$(languageid)", HttpUtility.UrlEncode(languageId.ToString()))
                 .Replace("$(topic)", HttpUtility.UrlEncode(topic));
             Trace.TraceInformation("EVMENIX - DoHelp " + helpurl);
-            Process.Start(helpurl);
+            Process.Start(helpurl)?.Dispose();
             return true;
         }
     }
