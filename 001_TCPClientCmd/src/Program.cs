@@ -20,7 +20,6 @@ namespace TCPClientCmd {
                 var tcp = new TcpClient2Evmenix(p);
                  tcp.OnDataReceived += TCP_OnDataReceived;
                 string cmd;
-                int n = 0;
                 do {
                     // The first pass returns at once because the flag starts true.
                     if (!WaitForReplied())
@@ -31,8 +30,6 @@ namespace TCPClientCmd {
                     bPreviousReplied = false;
                     Console.Write("Enter IPC command: ");
                     cmd = Console.ReadLine();
-                    ++n;
-
                 } while (tcp.SendCmd(cmd, null));
                 // Stops the reader thread, which would otherwise keep the process alive.
                 tcp.Close();

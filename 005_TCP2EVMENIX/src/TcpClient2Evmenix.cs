@@ -74,11 +74,10 @@ namespace TCP2EVMENIX
                         command.SetAttributeValue("id", id);
                     // Produces <sydevan><IPC><command id="...">cmd</command></IPC></sydevan>, leaving
                     // out id when it is empty.
-                    XElement __cmd = new XElement("sydevan", new XElement("IPC", command));
-                    String __strcmd = __cmd.ToString();
+                    XElement message = new XElement("sydevan", new XElement("IPC", command));
                     NetworkStream stream = client.GetStream();
 
-                    Byte[] data = Encoding.UTF8.GetBytes(__strcmd);
+                    Byte[] data = Encoding.UTF8.GetBytes(message.ToString());
                     stream.Write(data, 0, data.Length);
                     this.StartReading(stream);
                     return true;
@@ -162,8 +161,7 @@ namespace TCP2EVMENIX
             if (client.Connected && OnDataReceived != null)
                 if (readthread == null)
                 {
-                    ParameterizedThreadStart thread_delegate = Reading;
-                    readthread = new Thread(thread_delegate);
+                    readthread = new Thread(Reading);
                     readthread.Start(this);
                 }
         }
