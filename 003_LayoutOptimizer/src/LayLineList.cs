@@ -119,13 +119,13 @@ namespace LayoutOptimizer
         protected void AdjustCounter()
         {
             int counter = 0;
-            bool orienantion = true;
+            bool orientation = true;
             foreach (LayLine line in LayLines)
             {
-                if (counter == 0 || orienantion != line.Horizontal)
+                if (counter == 0 || orientation != line.Horizontal)
                 {
                     counter = 1;
-                    orienantion = line.Horizontal;
+                    orientation = line.Horizontal;
                 }
                 else
                 {
