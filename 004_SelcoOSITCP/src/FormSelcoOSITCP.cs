@@ -128,15 +128,13 @@ namespace SelcoOSITCP
 
         private void AddVersion()
         {
-            string version = Application.ProductVersion;
             Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            DateTime s;
             // Build counts days from the base day and Revision counts two-second steps; Revision
             // 1800 adds 3600 seconds, one hour past midnight.
             DateTime d = new DateTime(2000, 1, 1);
             d = d.AddDays(v.Build);
-            s = d.AddSeconds(v.Revision * 2);
-            version = s.ToString();
+            DateTime s = d.AddSeconds(v.Revision * 2);
+            string version = s.ToString();
             addLine(Application.ProductName + "\tVersion: " + version);
             addLine("Current time: \t" + DateTime.Now.ToString());
         }
@@ -631,7 +629,7 @@ namespace SelcoOSITCP
                 addLine("");
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void FormSelcoOSITCP_FormClosing(object sender, FormClosingEventArgs e)
         {
             // The socket is closed before the abort, so the listen thread's socket calls end.
             if (m_socClient != null)
@@ -672,7 +670,7 @@ namespace SelcoOSITCP
             this.Controls.Add(this.textBox1);
             this.Name = "FormSelcoOSITCP";
             this.Text = "Sydevan Selco OSI labeling";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FormSelcoOSITCP_FormClosing);
             this.ResumeLayout(false);
             this.PerformLayout();
 
