@@ -188,7 +188,7 @@ namespace SOLRIRO
                         }
                         // Redirects are not followed, so the caller can read the Location header.
                         client.FollowRedirects = false;
-                        var request = new RestSharp.RestRequest("", RestRequest.ToRestShartMethodId(method));
+                        var request = new RestSharp.RestRequest("", RestRequest.ToRestSharpMethodId(method));
                         bool bT2 = Timeout != 0;
                         if (bT2)
                             request.Timeout = Timeout;

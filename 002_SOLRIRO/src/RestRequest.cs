@@ -376,7 +376,7 @@ namespace SOLRIRO
                 cdm2.Authenticator = new HttpBasicAuthenticator(UserName, Password);
             }
 
-            RestSharp.RestRequest req2 = new RestSharp.RestRequest("", ToRestShartMethodId(hrh.method)) { AlwaysMultipartFormData = true };
+            RestSharp.RestRequest req2 = new RestSharp.RestRequest("", ToRestSharpMethodId(hrh.method)) { AlwaysMultipartFormData = true };
             if (Headers != null)
             {
                 foreach (var h in Headers)
@@ -457,7 +457,7 @@ namespace SOLRIRO
         /// <summary>
         /// Method names are matched case-insensitively; any unlisted method falls back to POST.
         /// </summary>
-        public static Method ToRestShartMethodId(string method)
+        public static Method ToRestSharpMethodId(string method)
         {
             switch (method.ToUpper())
             {
