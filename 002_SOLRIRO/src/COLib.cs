@@ -54,12 +54,9 @@ namespace SOLRIRO {
             // always runs and the final return of the input is not reached.
             System.Text.RegularExpressions.Regex rg = new System.Text.RegularExpressions.Regex(pattern, opt);
             var mg = rg.Matches(input);
-            int n = 0;
             if (mg != null)
             {
-                n = mg.Count;
-                string result = rg.Replace(input, replace);
-                return result;
+                return rg.Replace(input, replace);
             }
             return input;       
         }
@@ -68,8 +65,7 @@ namespace SOLRIRO {
         //Url encode
         public string UrlEncode(string toEncode)
         {
-            string result = HttpUtility.UrlEncode(toEncode);
-            return result;
+            return HttpUtility.UrlEncode(toEncode);
         }
         // ---------
 
@@ -192,8 +188,7 @@ namespace SOLRIRO {
             AesBase64Wrapper w = new AesBase64Wrapper();
             w.SetProps(iv, psw, salt, nIterations);
 
-            string enc_text = w.EncryptAndEncode(s);
-            return enc_text;
+            return w.EncryptAndEncode(s);
         }
 
         public string AESBase64Decode(string s, string iv, string psw, string salt, int nIterations)
@@ -208,8 +203,7 @@ namespace SOLRIRO {
             AesBase64Wrapper w = new AesBase64Wrapper();
             w.SetProps(iv, psw, salt, nIterations);
 
-            string d = w.DecodeAndDecrypt(s);
-            return d;
+            return w.DecodeAndDecrypt(s);
         }
 
         public string GetVersion()
@@ -237,9 +231,7 @@ namespace SOLRIRO {
             }
             else if(!string.IsNullOrEmpty(s))
             {
-                System.Text.Encoding enc = System.Text.Encoding.ASCII;
-                byte[] bytes = enc.GetBytes(s);
-                return MD5Base64(bytes);
+                return MD5Base64(System.Text.Encoding.ASCII.GetBytes(s));
             }
             return null;
         }

@@ -42,10 +42,7 @@ namespace SOLRIRO
 
         public bool DoHelp(string URL, string wibu, int CompanyId, string email, string firstname, string lastname, int languageId, string topic)
         {
-            
-            OnlineHelp.SydevanHelp ah = new OnlineHelp.SydevanHelp();
-            
-            return ah.DoHelp(URL, wibu, CompanyId, email, firstname, lastname, languageId, topic);
+            return new OnlineHelp.SydevanHelp().DoHelp(URL, wibu, CompanyId, email, firstname, lastname, languageId, topic);
         }
 
         private int ITERATIONS = 1000;
@@ -98,10 +95,6 @@ namespace SOLRIRO
             catch (Exception e)
             {
                 Trace.TraceError("EVMENIX - BuildHelpURL " + e.Message);
-            }
-            finally
-            {
-
             }
             return (null);
         }

@@ -158,8 +158,7 @@ namespace SOLRIRO
                 HttpWebResponse res = null;
                 try
                 {
-                    bool bAuthenticate = !string.IsNullOrEmpty(username);
-                    if (bAuthenticate)
+                    if (!string.IsNullOrEmpty(username))
                     {
                         UserName = username;
                         Password = password;
@@ -173,15 +172,13 @@ namespace SOLRIRO
                         // HttpWebRequest gets the stripped link.
                         var client = new RestSharp.RestClient(uri);
                         
-                        bool bAuth = !string.IsNullOrEmpty(Auth);
-                        if(bAuth)
+                        if(!string.IsNullOrEmpty(Auth))
                         {
                             client.AddDefaultHeader("Authorization", Auth);
                         }
                         else
                         {
-                            bool bUnPsw = (!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(Password));
-                            if(bUnPsw)
+                            if(!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(Password))
                             {
                                 client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(UserName, Password);
                             }
@@ -189,14 +186,11 @@ namespace SOLRIRO
                         // Redirects are not followed, so the caller can read the Location header.
                         client.FollowRedirects = false;
                         var request = new RestSharp.RestRequest("", RestRequest.ToRestSharpMethodId(method));
-                        bool bT2 = Timeout != 0;
-                        if (bT2)
+                        if (Timeout != 0)
                             request.Timeout = Timeout;
-                        bool bAccept = !string.IsNullOrEmpty(AcceptType);
-                        if (bAccept)
+                        if (!string.IsNullOrEmpty(AcceptType))
                             request.AddParameter("Accept", AcceptType, RestSharp.ParameterType.HttpHeader);
-                        bool bContent = !string.IsNullOrEmpty(ContentType);
-                        if (bContent)
+                        if (!string.IsNullOrEmpty(ContentType))
                             request.AddParameter("Content-Type", ContentType, RestSharp.ParameterType.HttpHeader);
 
                         if (Headers != null)
@@ -205,31 +199,27 @@ namespace SOLRIRO
                                 request.AddHeader(t.Key, t.Value);
                         }
 
-                        bool bdata = !string.IsNullOrEmpty(requestdata);
-                        if (bdata)
+                        if (!string.IsNullOrEmpty(requestdata))
                             request.AddParameter(ContentType, requestdata, RestSharp.ParameterType.RequestBody);
 
-                        var result2 = client.Execute(request);
-                        HttpStatus = (int) result2.StatusCode;
+                        var response = client.Execute(request);
+                        HttpStatus = (int) response.StatusCode;
 
-                        bool bH2 = ResponseHeaders != null;
-                        if(bH2)
+                        if(ResponseHeaders != null)
                         {
                             var hks = new List<string>(ResponseHeaders.Keys);
                             foreach(var k in hks)
                             {
                                 // Response header names are matched ignoring case, as
                                 // GetResponseHeader does on the other path.
-                                string v = result2.Headers.FirstOrDefault(p => p.Name.Equals(k, StringComparison.OrdinalIgnoreCase))?.Value?.ToString();
-                                ResponseHeaders[k] = v;
+                                ResponseHeaders[k] = response.Headers.FirstOrDefault(p => p.Name.Equals(k, StringComparison.OrdinalIgnoreCase))?.Value?.ToString();
                            }
                         }
 
-                        result = (string)result2.Content;
-                        Header_Location = result2.Headers?.FirstOrDefault(p => p.Name.Equals("Location", StringComparison.OrdinalIgnoreCase))?.Value?.ToString();
+                        result = response.Content;
+                        Header_Location = response.Headers?.FirstOrDefault(p => p.Name.Equals("Location", StringComparison.OrdinalIgnoreCase))?.Value?.ToString();
 
-                        bool bres = !string.IsNullOrEmpty(destfpath);
-                        if (bres)
+                        if (!string.IsNullOrEmpty(destfpath))
                         {
                             File.WriteAllText(destfpath, result);
                         }
@@ -241,30 +231,24 @@ namespace SOLRIRO
                     wr.Method = method.ToUpper();
                     wr.Accept = AcceptType;
                     wr.AllowAutoRedirect = false;
-                    
-                    String responseTy;
 
-                    bool bT = Timeout != 0;
-                    if (bT)
+                    if (Timeout != 0)
                         wr.Timeout = Timeout;
 
-                    bool bh = Headers != null;
-                    if(bh)
+                    if(Headers != null)
                     {
                         foreach (var t in Headers)
                         {
                             wr.Headers.Add(t.Key, t.Value);
                         }
                     }
-                    bool bHAuth = !string.IsNullOrEmpty(Auth);
-                    if (bHAuth)
+                    if (!string.IsNullOrEmpty(Auth))
                     {
                         wr.Headers.Add(HttpRequestHeader.Authorization, Auth);
                     }
                     else
                     {
-                        bool bUnPsw = !string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(Password);
-                        if (bUnPsw)
+                        if (!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(Password))
                         {
                             wr.Headers.Add(HttpRequestHeader.Authorization, SF.BasicAuthorizationID(UserName , Password));
                         }
@@ -326,36 +310,33 @@ namespace SOLRIRO
 
                     HttpStatus = (int)res.StatusCode;
                     Header_Location = res.GetResponseHeader("Location");
-                    bool bH = ResponseHeaders != null;
-                    if (bH)
+                    if (ResponseHeaders != null)
                     {
                         var hks = new List<string>(ResponseHeaders.Keys);
                         foreach (var k in hks)
                         {
-                            string v = res.GetResponseHeader(k);
-                            ResponseHeaders[k] = v;
+                            ResponseHeaders[k] = res.GetResponseHeader(k);
                         }
                     }
 
-                    responseTy = res.ContentType; // ("content-type")
+                    String responseTy = res.ContentType; // ("content-type")
 
                     // Image responses are stored Base64 encoded in result and written to destfpath
                     // as raw bytes. Every other type is read as text.
                     if (responseTy.StartsWith("image", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        BinaryReader reader2 = new BinaryReader(res.GetResponseStream());
+                        BinaryReader reader = new BinaryReader(res.GetResponseStream());
                         long length = res.ContentLength;
                         // Reads ContentLength bytes; without one (-1, as in a chunked response)
                         // reads to the end of the stream.
                         var all = new MemoryStream();
                         if (length < 0)
-                            reader2.BaseStream.CopyTo(all);
-                        byte[] b = length < 0 ? all.ToArray() : reader2.ReadBytes((int)length);
-                        reader2.Close();
+                            reader.BaseStream.CopyTo(all);
+                        byte[] b = length < 0 ? all.ToArray() : reader.ReadBytes((int)length);
+                        reader.Close();
                         if(b != null)
                             result = Convert.ToBase64String(b);
-                        bool bres = !string.IsNullOrEmpty(destfpath);
-                        if(bres)
+                        if(!string.IsNullOrEmpty(destfpath))
                         {
                             File.WriteAllBytes (destfpath, b);
                         }
@@ -370,8 +351,7 @@ namespace SOLRIRO
                             result = reader.ReadToEnd();
                             reader.Close();
                             //encode
-                            bool bres = !string.IsNullOrEmpty(destfpath);
-                            if (bres)
+                            if (!string.IsNullOrEmpty(destfpath))
                             {
                                 File.WriteAllText(destfpath, result, Encoding.UTF8);
                             }
@@ -381,8 +361,7 @@ namespace SOLRIRO
                             StreamReader reader = new StreamReader(res.GetResponseStream());                       
                             result = reader.ReadToEnd();
                             reader.Close();
-                            bool bres = !string.IsNullOrEmpty(destfpath);
-                            if (bres)
+                            if (!string.IsNullOrEmpty(destfpath))
                             {
                                 File.WriteAllText(destfpath, result);
                             }
@@ -395,7 +374,7 @@ namespace SOLRIRO
                 }
                 catch (WebException ex)
                 {
-                    errormsg = ex.Message.ToString();
+                    errormsg = ex.Message;
                     // An error response keeps its own status; without one, as on a timeout, the
                     // status is reported as 404.
                     HttpStatus = ex.Response is HttpWebResponse er ? (int)er.StatusCode : 404;
@@ -403,7 +382,7 @@ namespace SOLRIRO
                 }
                 catch (Exception ex2)
                 {
-                    errormsg = ex2.Message.ToString();
+                    errormsg = ex2.Message;
                 }
                 finally
                 {
@@ -432,8 +411,8 @@ namespace SOLRIRO
             }
             catch(Exception e)
             {
-                Trace.WriteLine("Error DeserializeResult " + e.Message.ToString());
-                errormsg = e.Message.ToString();
+                Trace.WriteLine("Error DeserializeResult " + e.Message);
+                errormsg = e.Message;
                 return false;
             }
         }
@@ -441,7 +420,6 @@ namespace SOLRIRO
 
         public static object DeserializeJson(string json)
         {
-            Dictionary<string, object> map = null;
             if (!string.IsNullOrEmpty(json))
             {
                 // MaxJsonLength is set to the input length so that the serializer's default limit
@@ -454,7 +432,7 @@ namespace SOLRIRO
                 else
                     return jss.Deserialize<Dictionary<string, object>>(json);                
             }
-            return map;
+            return null;
         }
 
         //Xml

@@ -197,7 +197,7 @@ namespace SOLRIRO
             }
             catch (Exception E)
             {
-                hrh.errormsg = E.Message.ToString();
+                hrh.errormsg = E.Message;
                 hrh.result = "Error:" + hrh.errormsg;
 
             }
@@ -215,7 +215,7 @@ namespace SOLRIRO
             }
             catch (Exception E)
             {
-                hrh.errormsg = E.Message.ToString();
+                hrh.errormsg = E.Message;
                 hrh.result = "Error:" + hrh.errormsg;
 
             }
@@ -265,7 +265,7 @@ namespace SOLRIRO
 
         public int GetHttpStatus()
         {
-            return (hrh != null ? (int) hrh.HttpStatus : 0);
+            return (hrh != null ? hrh.HttpStatus : 0);
         }
 
         public int HttpStatus { get => GetHttpStatus(); }
@@ -297,12 +297,11 @@ namespace SOLRIRO
                 }
                 hrh.requestdata = np.ToJson();
                 hrh.SetEncoding(EncodeStr);
-                bool bRes = Do();
-                return bRes;
+                return Do();
             }
             catch (Exception E)
             {
-                hrh.errormsg = E.Message.ToString();
+                hrh.errormsg = E.Message;
                 hrh.result = "Error:" + hrh.errormsg;
 
             }
@@ -365,22 +364,22 @@ namespace SOLRIRO
 
         public bool DoMultiPart()
         {
-            RestSharp.RestClient cdm2 = new RestSharp.RestClient(hrh.uri);
+            RestSharp.RestClient client = new RestSharp.RestClient(hrh.uri);
 
             if (!string.IsNullOrEmpty(Auth))
             {
-                cdm2.AddDefaultHeader("Authorization", Auth);
+                client.AddDefaultHeader("Authorization", Auth);
             }
             else if (!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(Password))
             {
-                cdm2.Authenticator = new HttpBasicAuthenticator(UserName, Password);
+                client.Authenticator = new HttpBasicAuthenticator(UserName, Password);
             }
 
-            RestSharp.RestRequest req2 = new RestSharp.RestRequest("", ToRestSharpMethodId(hrh.method)) { AlwaysMultipartFormData = true };
+            RestSharp.RestRequest request = new RestSharp.RestRequest("", ToRestSharpMethodId(hrh.method)) { AlwaysMultipartFormData = true };
             if (Headers != null)
             {
                 foreach (var h in Headers)
-                    req2.AddHeader(h.Key, h.Value);
+                    request.AddHeader(h.Key, h.Value);
             }
 
             // File parts are named "file" when there is exactly one and "file1", "file2" and so on
@@ -401,20 +400,20 @@ namespace SOLRIRO
                         FileId++;
                         string sFileId = "file";
                         if (NumFiles > 1) sFileId += FileId.ToString();
-                        req2.AddFile(sFileId, f.FullName);
+                        request.AddFile(sFileId, f.FullName);
                     }
                 }
                 else
                 {   
 
-                    req2.AddParameter(p.Key, p.Value);
+                    request.AddParameter(p.Key, p.Value);
                 }
             }
 
             try
             {
-                IRestResponse response2 = cdm2.Execute(req2);
-                hrh.HttpStatus = (int)response2.StatusCode;
+                IRestResponse response = client.Execute(request);
+                hrh.HttpStatus = (int)response.StatusCode;
 
                 if (ResponseHeaders != null)
                 {
@@ -425,14 +424,10 @@ namespace SOLRIRO
                         // Header names are matched ignoring case. A registered header missing
                         // from the response is stored as null, and GetResponseHeader then returns
                         // null rather than "".
-                        var retHeader = response2.Headers.FirstOrDefault(p => p.Name.Equals(key, StringComparison.OrdinalIgnoreCase))?.Value;
-                        string keyVal = retHeader?.ToString();
-                        ResponseHeaders[key] = keyVal;
+                        ResponseHeaders[key] = response.Headers.FirstOrDefault(p => p.Name.Equals(key, StringComparison.OrdinalIgnoreCase))?.Value?.ToString();
                     }
                 }
-                var c2 = response2.Content;
-
-                hrh.result = c2.ToString();
+                hrh.result = response.Content;
 
                 if (!string.IsNullOrEmpty(hrh.destfpath))
                 {
@@ -447,7 +442,7 @@ namespace SOLRIRO
             }
             catch (Exception E)
             {
-                hrh.errormsg = E.Message.ToString();
+                hrh.errormsg = E.Message;
                 hrh.result = "Error:" + hrh.errormsg;
 
             }

@@ -333,8 +333,7 @@ namespace SOLRIRO
             {
                 // Indexing a missing column throws; the catch turns that into null, so a missing
                 // column and a null value look the same.
-                var val = r[fieldname];
-                return val;
+                return r[fieldname];
             }
             catch (Exception)
             {
@@ -365,8 +364,7 @@ namespace SOLRIRO
                 {
                     // Convert.ToInt32 rounds a fractional double to even, so 2.5 gives 2 and 3.5
                     // gives 4. A value out of range falls back to nullvalue.
-                    int n = Convert.ToInt32(v);
-                    return n;
+                    return Convert.ToInt32(v);
                 }
                 catch (Exception)
                 {
@@ -383,7 +381,7 @@ namespace SOLRIRO
 
         public static float Float(Object v)
         {
-            return (float)(Float(v, 0).Value);
+            return Float(v, 0).Value;
         }
 
         public static float? Float(Object v, float? nullvalue)
@@ -658,8 +656,7 @@ namespace SOLRIRO
                     // same number. "P###" with 7 gives "P007", and a single '#' gives no padding.
                     // A format with no '#' has the number appended.
                     string ssno = (m.Value.Length > 1) ? no.ToString("D" + m.Value.Length.ToString()) : no.ToString();
-                    string ssformat = r.Replace(sFormat, ssno);
-                    return ssformat;
+                    return r.Replace(sFormat, ssno);
                 }
             }
             return sFormat + no.ToString();
@@ -726,8 +723,7 @@ namespace SOLRIRO
             // the middle are kept.
             while (!string.IsNullOrEmpty(l))
             {
-                string h = ParseString(ref l, delim);
-                fields.Add(h);
+                fields.Add(ParseString(ref l, delim));
             }
             return fields.ToArray();
         }
@@ -923,7 +919,6 @@ namespace SOLRIRO
 
         public static object DeserializeJson(string json)
         {
-            Dictionary<string, object> ret = null;
             if (!string.IsNullOrEmpty(json))
             {
                 try
@@ -944,10 +939,10 @@ namespace SOLRIRO
                 }
                 catch (Exception e)
                 {
-                    Trace.WriteLine("Error DeserializeJson " + e.Message.ToString());
+                    Trace.WriteLine("Error DeserializeJson " + e.Message);
                 }
             }
-            return ret;
+            return null;
         }
         //Note: in method 'FindEntity' the first occurence of an entity in a Dictionary is returned
         //withoug checking if it's a valid unique entity.
@@ -965,15 +960,14 @@ namespace SOLRIRO
                     // selects the columnar key/value layout.
                     object o = DeserializeJson(json);
                     object e = (!string.IsNullOrEmpty(mainentityname)) ? FindEntity(o, mainentityname) : o;
-                    var s = ToTabbedString(e, true, (format == ResultFormatMode.Flat), eol);
-                    return s;
+                    return ToTabbedString(e, true, (format == ResultFormatMode.Flat), eol);
                 }
                 else
                     return json;
             }
             catch (Exception e)
             {
-                Trace.WriteLine("Error DeserializeJson " + e.Message.ToString());
+                Trace.WriteLine("Error DeserializeJson " + e.Message);
             }
             return null;
         }
