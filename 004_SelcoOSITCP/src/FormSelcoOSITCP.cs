@@ -86,9 +86,9 @@ namespace SelcoOSITCP
                 else
                 {
                     listenThread = new Thread(ThreadAction);
-                    // Started once the window's handle exists, so the worker's lines reach the
+                    // Started once the window is first shown, so the worker's lines reach the
                     // text box through Invoke.
-                    Load += (s, e) => listenThread.Start();
+                    Shown += (s, e) => listenThread.Start();
                 }
             }
             else
